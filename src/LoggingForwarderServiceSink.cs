@@ -22,6 +22,8 @@ namespace Evvovik.LoggingForwarderService.SeriLog
         private ILoggingForwarderClient _client;
         private readonly CancellationTokenSource _cancellationTokenSource;
         private readonly BlockingCollection<SinkLog> _logs;
+        private Task _sendingTask;
+        private bool _disposed;
 
         public LoggingForwarderServiceSink(int batchSizeLimit, TimeSpan period, IFormatProvider formatProvider, IDiscoverer discoverer) : base(batchSizeLimit, period)
         {
@@ -35,13 +37,13 @@ namespace Evvovik.LoggingForwarderService.SeriLog
             _cancellationTokenSource = new CancellationTokenSource();
             _logs = new BlockingCollection<SinkLog>();
             // The sending task starts in the constructor, so it runs before any batch arrives and
-            // lasts until the token is cancelled.
+            // lasts until Dispose completes the queue and the task has drained it.
             StartSendingProcess(_cancellationTokenSource.Token);
         }
 
         private void StartSendingProcess(CancellationToken cancellationToken)
         {
-            Task.Run(async () =>
+            _sendingTask = Task.Run(async () =>
            {
                // Discovery is tried once up front; if it fails, each dequeued entry retries it
                // until a client is found.
@@ -65,7 +67,8 @@ namespace Evvovik.LoggingForwarderService.SeriLog
                    var localLogEntry = logEntry;
 
                    // After each send, queued entries are drained without blocking until the queue
-                   // is empty or cancellation is requested.
+                   // is empty or cancellation is requested; without a client, the next entry tries
+                   // discovery again.
                    do
                    {
                        try
@@ -85,7 +88,7 @@ namespace Evvovik.LoggingForwarderService.SeriLog
                            SelfLog.WriteLine(e.ToString());
                        }
                    }
-                   while (!cancellationToken.IsCancellationRequested && _logs.TryTake(out localLogEntry));
+                   while (client != null && !cancellationToken.IsCancellationRequested && _logs.TryTake(out localLogEntry));
                }
            }, cancellationToken);
         }
@@ -142,10 +145,21 @@ namespace Evvovik.LoggingForwarderService.SeriLog
 
         protected override void Dispose(bool disposing)
         {
+            // The base class flushes its last batch into the queue first, and disposes this sink once
+            // more as its own target; the first call through completes the queue, and the sending
+            // task sends what is queued and ends.
+            base.Dispose(disposing);
+            if (_disposed)
+            {
+                return;
+            }
+
+            _disposed = true;
+            _logs.CompleteAdding();
+            _sendingTask.Wait();
+
             _cancellationTokenSource.Dispose();
             _logs.Dispose();
-
-            base.Dispose(disposing);
         }
 
         private class SinkLog

@@ -57,6 +57,16 @@ namespace Evvovik.LoggingForwarderService.SeriLog
                     Tuple.Create("fatal", LogLevel.Critical)
                 }, WaitForSent(discoverer, 6));
             }
+
+            // With the default five-minute period only Dispose flushes the entry, and it is sent
+            // before Dispose returns.
+            var flushed = new Discoverer();
+            using (var logger = new LoggerConfiguration().WriteTo.LoggingForwarder(flushed).CreateLogger())
+            {
+                logger.Information("flushed");
+            }
+
+            Assert.Equal(new[] { "flushed" }, flushed.Client.Sent.Select(sent => sent.Item1));
         }
 
         [Fact]
@@ -67,8 +77,9 @@ namespace Evvovik.LoggingForwarderService.SeriLog
             using (var logger = CreateLogger(discoverer, null))
             {
                 logger.Information("dropped");
-                // The first failure is the up-front discovery, the second the entry's own.
-                WaitFor(() => selfLog.Count(line => line.Contains("discovery failed")) == 2);
+                logger.Information("also dropped");
+                // The first failure is the up-front discovery, then one for each entry.
+                WaitFor(() => selfLog.Count(line => line.Contains("discovery failed")) == 3);
                 discoverer.Fail = false;
                 logger.Information("sent");
 
