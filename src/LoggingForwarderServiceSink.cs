@@ -49,7 +49,6 @@ namespace Evvovik.LoggingForwarderService.SeriLog
                // until a client is found.
                if (_client == null)
                {
-                   var _ = _client;
                    _client = await GetClient(cancellationToken);
                }
 
